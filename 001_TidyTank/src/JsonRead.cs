@@ -1,102 +1,139 @@
+using System.Collections.Generic;
 using System.Globalization;
 using System.Text.Json;
 
 namespace TidyTank;
 
 /// <summary>
-/// Tolerant field reads for engine JSON. Every field is optional and lenient, so an
-/// engine that omits or renames one costs the screen that number, not the whole run.
+/// Small lenient accessors over System.Text.Json so consumers can read
+/// whichever fields are present. Missing, wrong-typed or null reads as
+/// "unknown": the fallback, or null.
 /// </summary>
-public static class JsonRead {
-    /// <summary>
-    /// An explicit JSON null counts as absent, so every reader below falls back as if the field
-    /// were missing.
-    /// </summary>
+public static class JsonRead
+{
+    /// True when the named member exists and isn't null.
     public static bool Has(JsonElement obj, string name) =>
-        obj.ValueKind == JsonValueKind.Object && obj.TryGetProperty(name, out JsonElement value)
-        && value.ValueKind is not JsonValueKind.Null and not JsonValueKind.Undefined;
+        obj.ValueKind == JsonValueKind.Object &&
+        obj.TryGetProperty(name, out var member) &&
+        member.ValueKind is not (JsonValueKind.Null or JsonValueKind.Undefined);
 
-    public static string? String(JsonElement obj, string name) {
-        if (!Has(obj, name)) {
+    /// The member's text, if it has a usable one; null otherwise.
+    public static string? String(JsonElement obj, string name)
+    {
+        if (!Has(obj, name))
+        {
             return null;
         }
-        JsonElement value = obj.GetProperty(name);
-        // Non-string values come back as text: the number 42 becomes "42", and objects and arrays
-        // return their raw JSON.
-        return value.ValueKind == JsonValueKind.String ? value.GetString() : value.ToString();
+
+        var member = obj.GetProperty(name);
+        // Non-string values come back as their raw JSON text, so 42 reads as "42" and an object as
+        // its JSON.
+        return member.ValueKind == JsonValueKind.String ? member.GetString() : member.ToString();
     }
 
-    public static bool TryInt64(JsonElement obj, string name, out long number) {
+    /// Parse an integer field, accepting a JSON number or a numeric string.
+    public static bool TryInt64(JsonElement obj, string name, out long number)
+    {
         number = 0;
-        if (!Has(obj, name)) {
+        if (!Has(obj, name))
+        {
             return false;
         }
-        JsonElement value = obj.GetProperty(name);
-        switch (value.ValueKind) {
-            case JsonValueKind.Number when value.TryGetInt64(out number):
+
+        var member = obj.GetProperty(name);
+        if (member.ValueKind == JsonValueKind.Number)
+        {
+            if (member.TryGetInt64(out number))
+            {
                 return true;
-            // A number that does not fit Int64 or has a fraction is truncated toward zero, e.g.
-            // 12.9 reads as 12.
-            case JsonValueKind.Number when value.TryGetDouble(out double raw):
-                number = (long)raw;
+            }
+            // Fractions are truncated toward zero (3.9 → 3), and numbers too large for long are
+            // cast without a range check.
+            if (member.TryGetDouble(out var floating))
+            {
+                number = (long)floating;
                 return true;
-            // Strings must be plain integers in invariant culture. "12.5" or "1,000" fail, and the
-            // field reads as absent.
-            case JsonValueKind.String when long.TryParse(value.GetString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out number):
-                return true;
+            }
+            return false;
         }
+
+        // Numeric strings are read with invariant culture, so separators are not accepted.
+        if (member.ValueKind == JsonValueKind.String &&
+            long.TryParse(member.GetString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out number))
+        {
+            return true;
+        }
+
         return false;
     }
 
+    /// For callers that do not distinguish "missing" from "zero".
     public static long Int64(JsonElement obj, string name, long fallback = 0) =>
-        TryInt64(obj, name, out long value) ? value : fallback;
+        TryInt64(obj, name, out var number) ? number : fallback;
 
+    /// For callers that need to tell a missing number from zero.
     public static long? NullableInt64(JsonElement obj, string name) =>
-        TryInt64(obj, name, out long value) ? value : null;
+        TryInt64(obj, name, out var number) ? number : null;
 
-    public static double? NullableDouble(JsonElement obj, string name) {
-        if (!Has(obj, name)) {
+    /// A JSON number or a numeric string.
+    public static double? NullableDouble(JsonElement obj, string name)
+    {
+        if (!Has(obj, name))
+        {
             return null;
         }
-        JsonElement value = obj.GetProperty(name);
-        if (value.ValueKind == JsonValueKind.Number && value.TryGetDouble(out double number)) {
+
+        var member = obj.GetProperty(name);
+        // Numbers are read with invariant culture, so "1.5" reads the same under any locale.
+        if (member.ValueKind == JsonValueKind.Number && member.TryGetDouble(out var number))
+        {
             return number;
         }
-        if (value.ValueKind == JsonValueKind.String && double.TryParse(value.GetString(), NumberStyles.Float, CultureInfo.InvariantCulture, out number)) {
-            return number;
+        // engine may emit numbers as strings
+        if (member.ValueKind == JsonValueKind.String &&
+            double.TryParse(member.GetString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var parsed))
+        {
+            return parsed;
         }
+
         return null;
     }
 
-    public static bool Bool(JsonElement obj, string name, bool fallback = false) {
-        if (!Has(obj, name)) {
+    public static bool Bool(JsonElement obj, string name, bool fallback = false)
+    {
+        if (!Has(obj, name))
+        {
             return fallback;
         }
-        JsonElement value = obj.GetProperty(name);
-        // Only true/false literals and the strings "true"/"false" in any case count. 0, 1 and
-        // other strings give the fallback.
-        return value.ValueKind switch {
+
+        var member = obj.GetProperty(name);
+        return member.ValueKind switch
+        {
             JsonValueKind.True => true,
             JsonValueKind.False => false,
-            JsonValueKind.String when bool.TryParse(value.GetString(), out bool raw) => raw,
+            // engine may emit booleans as strings
+            JsonValueKind.String when bool.TryParse(member.GetString(), out var parsed) => parsed,
             _ => fallback,
         };
     }
 
-    /// <summary>
-    /// A missing or non-array field yields an empty sequence rather than throwing. This is an
-    /// iterator, so the checks run on first enumeration.
-    /// </summary>
-    public static IEnumerable<JsonElement> Array(JsonElement obj, string name) {
-        if (!Has(obj, name)) {
+    /// An array's elements, flattened to empty for a missing, null, or non-array member.
+    public static IEnumerable<JsonElement> Array(JsonElement obj, string name)
+    {
+        if (!Has(obj, name))
+        {
             yield break;
         }
-        JsonElement value = obj.GetProperty(name);
-        if (value.ValueKind != JsonValueKind.Array) {
+
+        var member = obj.GetProperty(name);
+        if (member.ValueKind != JsonValueKind.Array)
+        {
             yield break;
         }
-        foreach (JsonElement item in value.EnumerateArray()) {
-            yield return item;
+
+        foreach (var element in member.EnumerateArray())
+        {
+            yield return element;
         }
     }
 }

@@ -6,5 +6,5 @@ namespace TidyTank;
 public sealed record ProcessLaunch(
     string FileName,
     IReadOnlyList<string> Arguments,
-    IReadOnlyDictionary<string, string> Environment,
+    IReadOnlyDictionary<string, string?> Environment,
     string EngineNote = "");

@@ -12,14 +12,14 @@ namespace TidyTank;
 /// </summary>
 public sealed class PythonCliEngineClient : IEngineClient
 {
-    readonly string _python;
-    readonly string _home;
+    readonly string? _python;
+    readonly string? _home;
     readonly IEngineTransport _transport;
 
     /// <param name="transport">
     /// How commands are carried.
     /// </param>
-    public PythonCliEngineClient(string pythonExecutable, string home, IEngineTransport transport)
+    public PythonCliEngineClient(string? pythonExecutable, string? home, IEngineTransport transport)
     {
         _python = pythonExecutable;
         _home = home;
@@ -83,7 +83,7 @@ public sealed class PythonCliEngineClient : IEngineClient
 
         var events = _transport.StreamAsync(
             launch,
-            PythonEngineAdapter.ScanRequests(trashFolders: true),
+            PythonEngineAdapter.ScanRequests(includePrivate: true),
             PythonEngineAdapter.IsTerminal,
             cancellationToken);
 

@@ -134,7 +134,7 @@ public static class PythonEngineAdapter
         var category = JsonRead.String(item, "category") ?? "";
         var blocked = JsonRead.String(item, "blocked") ?? "";
         var action = JsonRead.String(item, "action") ?? "";
-        var tier = Safety.Classify(safety: JsonRead.String(item, "safety"), action: action, blocked: blocked);
+        var tier = Safety.Classify(null, risk: JsonRead.String(item, "safety"), action: action, blocked: blocked);
         var listed = JsonRead.Int64(item, "size", 0);
         // Without realistic_size, the reclaim falls back to the listed size.
         var reclaim = JsonRead.TryInt64(item, "realistic_size", out var recognized) ? recognized : listed;

@@ -1,59 +1,71 @@
 namespace TidyTank;
 
-/// Makes duplicate row labels distinguishable everywhere a name is printed.
+/// <summary>
+/// Two rows can carry the same name, such as several folders named <c>target</c>. The visible
+/// row label disambiguates them by appending the shortest trailing part of each row's path that
+/// no other same-named row shares.
+/// </summary>
 public static class RowLabels
 {
     public static void Disambiguate(IReadOnlyList<TankRow> rows)
     {
-        // Every display label is reset first, so a row that is no longer duplicated loses its old
-        // suffix.
-        foreach (var row in rows) row.SetDisplayLabel(row.Label);
-
-        // Labels that differ only in case count as duplicates.
-        foreach (var dupes in rows.GroupBy(r => r.Label, StringComparer.OrdinalIgnoreCase))
+        // Every row is reset first, so a label left over from an earlier grouping never survives
+        // when names stop colliding.
+        foreach (var row in rows)
+            row.SetDisplayLabel(row.Label);
+        // Labels group case-insensitively, so "Target" and "target" are disambiguated together.
+        foreach (var pair in rows.GroupBy(row => row.Label, StringComparer.OrdinalIgnoreCase))
         {
-            if (dupes.Count() < 2) continue;
-            var same = dupes.ToList();
-            foreach (var row in same)
+            if (pair.Count() < 2)
+                continue;
+            var pairs = pair.ToList();
+            foreach (var row in pairs)
             {
-                string extra = UniqueSuffix(row.Path, same);
-                // A row with an empty path keeps its plain label.
-                if (extra.Length > 0) row.SetDisplayLabel($"{row.Label} · {extra}");
+                var suffix = UniqueSuffix(row.Path, pairs);
+                // A row with no path keeps its plain label.
+                if (suffix.Length <= 0)
+                    continue;
+                row.SetDisplayLabel(row.Label + " · " + suffix);
             }
         }
     }
 
-    /// Shortest trailing path segment(s) that uniquely identify this row among `siblings`.
+    // The shortest path suffix — whole trailing components — that no other same-label row
+    // ends with. Unique, not merely different. Compared case-insensitively.
     public static string UniqueSuffix(string path, IReadOnlyList<TankRow> siblings)
     {
-        var parts = Parts(path);
-        if (parts.Count == 0) return "";
-        // Grows the suffix one segment at a time until only this row ends with it. Siblings
-        // include the row itself, so uniqueness means exactly one hit. For example, C:\a\cache and
-        // D:\b\cache give "a\cache".
-        for (int take = 1; take <= parts.Count; take++)
+        var mine = Parts(path);
+        if (mine.Count == 0)
+            return "";
+        // Suffixes grow one component at a time; for ...\a\target and ...\b\target, "target"
+        // matches twice, so "a\target" and "b\target" are returned.
+        for (var count = 1; count <= mine.Count; count++)
         {
-            var suffix = string.Join(
-                "\\",
-                parts.Slice(parts.Count - take, take));
-            int hits = siblings.Count(other =>
+            // Components are rejoined with a backslash whatever separator the path used, so
+            // display is uniform.
+            var suffix = string.Join("\\", mine.Slice(mine.Count - count, count));
+            var matches = 0;
+            foreach (var other in siblings)
             {
-                var p = Parts(other.Path);
-                return p.Count >= take
-                    && string.Join(
-                           "\\",
-                           p.Slice(p.Count - take, take))
-                       .Equals(suffix, StringComparison.OrdinalIgnoreCase);
-            });
-            if (hits == 1) return suffix;
+                var otherParts = Parts(other.Path);
+                if (otherParts.Count < count)
+                    continue;
+                if (string.Join("\\", otherParts.Slice(otherParts.Count - count, count))
+                    .Equals(suffix, StringComparison.OrdinalIgnoreCase))
+                    matches++;
+            }
+            // The row itself is among the siblings, so exactly one match means only this row ends
+            // that way.
+            if (matches == 1)
+                return suffix;
         }
-        // When no suffix is unique, as with identical paths, the whole joined path is used.
-        return string.Join("\\", parts);
+        return string.Join("\\", mine); // identical paths: every part shown
     }
 
     private static List<string> Parts(string path)
     {
-        if (string.IsNullOrWhiteSpace(path)) return new List<string>();
+        if (string.IsNullOrWhiteSpace(path))
+            return [];
         return path.Split(['\\', '/'], StringSplitOptions.RemoveEmptyEntries).ToList();
     }
 }

@@ -3,11 +3,11 @@ namespace TidyTank;
 /// <summary>Adapter for a Rust sidecar that emits this same JSONL contract.</summary>
 public sealed class RustEngineClient : IEngineClient
 {
-    private readonly string _binary;
-    private readonly string _root;
+    private readonly string? _binary;
+    private readonly string? _root;
     private readonly IEngineTransport _transport;
 
-    public RustEngineClient(string binary, string root, IEngineTransport transport)
+    public RustEngineClient(string? binary, string? root, IEngineTransport transport)
     {
         _binary = binary;
         _root = root;
@@ -16,7 +16,7 @@ public sealed class RustEngineClient : IEngineClient
 
     public string BackendName => "rust";
 
-    public Task<CleanReport> ApplyAsync(CleanRequest request, CancellationToken cancellationToken = default)
+    public Task<CleanReport> ApplyAsync(CleanRequest request, CancellationToken cancellationToken = default, Action<ApplyProgress>? onProgress = null)
     {
         cancellationToken.ThrowIfCancellationRequested();
         return Task.FromResult(CleanReport.Refused(

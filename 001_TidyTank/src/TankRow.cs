@@ -134,7 +134,7 @@ public sealed class TankRow : INotifyPropertyChanged
                 JsonRead.String(m, "name")
                     ?? JsonRead.String(m, "label")
                     ?? NameOf(JsonRead.String(m, "path") ?? ""),
-                JsonRead.String(m, "path"),
+                JsonRead.String(m, "path") ?? "",
                 JsonRead.Int64(m, "allocated", JsonRead.Int64(m, "size", 0))))
             .ToList();
 
@@ -142,7 +142,7 @@ public sealed class TankRow : INotifyPropertyChanged
         {
             Id = id,
             Label = JsonRead.String(body, "label") ?? NameOf(ReportedSize.PathOf(body) ?? id),
-            Path = ReportedSize.PathOf(body),
+            Path = ReportedSize.PathOf(body) ?? "",
             Category = cat,
             GroupId = group,
             Kind = JsonRead.String(body, "kind") ?? "",

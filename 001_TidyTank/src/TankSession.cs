@@ -606,7 +606,7 @@ public sealed class TankSession : INotifyPropertyChanged
                 .ToList(),
             sendable.Sum(row => row.Realistic),
             dryRun,
-            Confirmed: true);
+            ConfirmedByUser: true);
         // A dry run still builds the request; only the status wording differs.
         Status = dryRun
             ? "Dry run confirmed. Nothing was deleted."
