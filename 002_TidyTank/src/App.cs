@@ -5,8 +5,6 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using Microsoft.UI.Xaml;
-using TidyTank.Core;
-using TidyTank.Core.Sources;
 
 namespace TidyTank;
 

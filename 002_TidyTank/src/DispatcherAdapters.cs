@@ -1,6 +1,5 @@
 using System;
 using Microsoft.UI.Dispatching;
-using TidyTank.Core;
 
 namespace TidyTank;
 

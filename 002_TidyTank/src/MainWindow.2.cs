@@ -6,7 +6,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
-using TidyTank.Core;
 using Windows.Foundation;
 
 namespace TidyTank;
@@ -348,7 +347,7 @@ public sealed partial class MainWindow : Window
             {
                 _scanActive = false;
                 Session.EndScan();
-                if (Session.Outcome == ScanOutcome.Ready) _progress.Finish();
+                if (Session.Outcome == ScanOutcome.Finished) _progress.Finish();
                 CleanButton.IsEnabled = true;
                 Paint();
             }

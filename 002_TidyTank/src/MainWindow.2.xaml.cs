@@ -78,10 +78,10 @@ public sealed partial class MainWindow : Window
         if (!TypedEnough) return;
         // Mock mode always runs as a dry run.
         bool dryRun = _options.DryRun || _options.Mock;
-        var result = Session.TryConfirm(_keys.Text, dryRun, count: true, application: _quickDelete);
+        var result = Session.TryConfirm(_keys.Text, dryRun, confirmedByUser: true, quickDelete: _quickDelete);
         // Nothing changes unless the session accepted the typed text and recorded a request the
         // user confirmed. The confirm sheet then stays as it is.
-        if (result != ConfirmResult.TypedConfirmed || Session.LastClean is not { ConfirmedByUser: true } request) return;
+        if (result != ConfirmResult.Accepted || Session.LastClean is not { ConfirmedByUser: true } request) return;
 
         // Negative estimates count as zero, so the planned total never shrinks. For example, 300,
         // -50 and 200 plan 500 bytes.
@@ -101,7 +101,7 @@ public sealed partial class MainWindow : Window
             var engineClient = EngineClients.Create(_options, null);
             // The engine call runs off the UI thread, so the timer keeps repainting while it
             // works.
-            var report = await Task.Run(() => engineClient.ApplyTankCachesAsync(request));
+            var report = await Task.Run(() => engineClient.ApplyAsync(request, default, step => { lock (clean) clean.Apply(step); }));
             // Taken under the same lock that FillCleanProgress reads under.
             lock (clean) clean.Finish(report);
             FillCleanProgress(clean);
@@ -170,7 +170,7 @@ public sealed partial class MainWindow : Window
             fraction = clean.Fraction;
             // The bar spins until the first row finishes, rather than sitting at zero while a slow
             // first cache runs.
-            beginning = clean.Phase == CleanPhase.Running && clean.DoneCount == 0;
+            beginning = clean.Phase != CleanPhase.Finished && clean.DoneCount == 0;
         }
         CleanProgressTitle.Text = title;
         CleanProgressCount.Text = count;
@@ -347,13 +347,13 @@ public sealed partial class MainWindow : Window
             var first = chosen[0];
             // The first row is finished and the second is in progress, so the shot shows a run
             // partway through.
-            clean.Apply(new ApplyProgress(ApplyPhase.Deleting, 1, chosen.Count, first.Id, first.DisplayLabel, first.Realistic, null, ""));
+            clean.Apply(new ApplyProgress(ApplyPhase.Start, 1, chosen.Count, first.Id, first.DisplayLabel, first.Realistic, null, ""));
             clean.Apply(new ApplyProgress(ApplyPhase.Done, 1, chosen.Count, first.Id, first.DisplayLabel, first.Realistic, true, "dry run"));
         }
         if (chosen.Count > 1)
         {
             var second = chosen[1];
-            clean.Apply(new ApplyProgress(ApplyPhase.Deleting, 2, chosen.Count, second.Id, second.DisplayLabel, second.Realistic, null, ""));
+            clean.Apply(new ApplyProgress(ApplyPhase.Start, 2, chosen.Count, second.Id, second.DisplayLabel, second.Realistic, null, ""));
         }
         _clean = clean;
         ShowCleanProgress();

@@ -13,6 +13,7 @@ using Windows.Foundation;
 using Windows.System;
 using Windows.Storage.Pickers;
 using WinRT.Interop;
+using DispatcherQueueTimer = Microsoft.UI.Dispatching.DispatcherQueueTimer;
 
 namespace TidyTank;
 
@@ -140,7 +141,7 @@ public sealed partial class MainWindow : Window
                 IdleDays = p.Value.Item3,
                 Kind = "devbuild",
                 GroupId = "Build folders",
-                Tier = SafetyTier.Rebuild,
+                Tier = SafetyTier.Report,
             });
 
     void RenderLocationFiles()

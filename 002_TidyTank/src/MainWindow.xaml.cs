@@ -14,7 +14,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
-using TidyTank.Support;
 using WinRT;
 using WinRT.Interop;
 
@@ -52,7 +51,7 @@ public sealed partial class MainWindow : Window
         string emptied = Session.Outcome switch
         {
             ScanOutcome.Cancelled => " · scan cancelled, the list is partial",
-            ScanOutcome.Protocol => " · " + EmptyState.OneSentence(Session.ErrorText),
+            ScanOutcome.Failed => " · " + EmptyState.OneSentence(Session.ErrorText),
             _ => "",
         };
         // Inside a folder the location replaces the volume line altogether.
@@ -90,8 +89,8 @@ public sealed partial class MainWindow : Window
                 indeterminate: _progress.Indeterminate,
                 percent: _progress.PercentText,
                 eta: _progress.EtaText,
-                place: string.IsNullOrWhiteSpace(_progress.Place) ? Session.Status : _progress.Place,
-                fineprint: "");
+                path: string.IsNullOrWhiteSpace(_progress.Place) ? Session.Status : _progress.Place,
+                places: "");
         }
     }
 
@@ -397,7 +396,7 @@ public sealed partial class MainWindow : Window
     private Border BuildEmptyCard(bool dark)
     {
         // A folder whose scan completed gets its own copy; every other case comes from EmptyState.
-        EmptyCopy copy = _location != null && Session.Outcome == ScanOutcome.Scanned
+        EmptyCopy copy = _location != null && Session.Outcome == ScanOutcome.Finished
             ? new EmptyCopy($"No cleanup matches in this location", $"Open the location filter to browse its files or choose another folder.", null)
             : EmptyState.For(Session.Outcome, Session.Query, Session.Scope, Session.ErrorText);
         var stack = new StackPanel { Spacing = 8, HorizontalAlignment = HorizontalAlignment.Center };
