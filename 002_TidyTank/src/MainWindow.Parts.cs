@@ -251,10 +251,11 @@ public sealed partial class MainWindow
 
     private void MapToggle_Click(object sender, RoutedEventArgs e) => ToggleMap();
 
-    /// <summary>The whole disk filters the session's rows; a location filters its own files.</summary>
+    /// <summary>The whole disk filters the session's rows; a location filters its own files. Both search the disk once typing settles.</summary>
     private void Search_TextChanged(object sender, TextChangedEventArgs e)
     {
         if (_location is null) Session.Query = SearchBox.Text;
         else RenderLocationFiles();
+        RestartDiskSearchTimer();
     }
 }
