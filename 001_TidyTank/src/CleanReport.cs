@@ -40,7 +40,7 @@ public sealed class CleanReport
         {
             if (!string.IsNullOrWhiteSpace(_headline)) return _headline;
             var rows = DryRun ? WouldRemove : Removed;
-            var bytes = DryRun ? rows.Sum(row => Math.Max(0L, row.Bytes)) : Freed ?? rows.Sum(row => Math.Max(0L, row.Bytes));
+            var bytes = (DryRun ? null : Freed) ?? rows.Sum(row => Math.Max(0L, row.Bytes));
             var count = rows.Count.ToString(CultureInfo.InvariantCulture);
             return DryRun ? $"Would free {FinderSize.Format(bytes)} from {count} items." : $"Freed {FinderSize.Format(bytes)} from {count} items.";
         }

@@ -134,10 +134,7 @@ public sealed partial class MainWindow
             line.Children.Add(size);
             var open = new Button { Content = line, HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Stretch };
             ToolTipService.SetToolTip(open, hit.Path);
-            open.Click += (_, _) =>
-            {
-                if (DiskSearch.RevealArguments(hit.Path) is { } arguments) System.Diagnostics.Process.Start("explorer.exe", arguments);
-            };
+            open.Click += (_, _) => Reveal(hit.Path);
             section.Children.Add(open);
         }
         ListRows.Footer = _diskFooter = section;

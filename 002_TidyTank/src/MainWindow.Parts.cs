@@ -35,9 +35,12 @@ public sealed partial class MainWindow
             text.Foreground = Brush(TidePalette.Ink2(dark));
     }
 
-    private void Reveal_Click(object sender, RoutedEventArgs e)
+    private void Reveal_Click(object sender, RoutedEventArgs e) => Reveal(InspectorPath.Text);
+
+    /// <summary>Shows a path selected in Explorer; a path unsafe to hand over opens nothing.</summary>
+    private static void Reveal(string path)
     {
-        if (DiskSearch.RevealArguments(InspectorPath.Text) is { } arguments)
+        if (DiskSearch.RevealArguments(path) is { } arguments)
             System.Diagnostics.Process.Start("explorer.exe", arguments);
     }
 
