@@ -87,8 +87,8 @@ public sealed class CleanReport
         throw new ProtocolParseException("The engine's clean gave no report.");
     }
 
-    /// <summary>A clean the engine would not run: nothing removed, and the reason as its error.</summary>
-    public static CleanReport Refused(string message) => new() { Errors = [message], Headline = message };
+    /// <summary>A clean the engine would not run: a dry report that removed nothing, with the reason as its error.</summary>
+    public static CleanReport Refused(string message) => new() { DryRun = true, Errors = [message], Headline = message };
 
     static CleanReport FromJson(JsonElement body) => new()
     {

@@ -207,7 +207,7 @@ public sealed partial class MainWindow
                 Toggle(_rowId);
                 break;
             case KeyCommand.OpenClean:
-                if (_location is not null || _cleaning) return;
+                if (_location is not null || !CleanButton.IsEnabled) return;
                 Clean_Click(this, new RoutedEventArgs());
                 break;
             case KeyCommand.ToggleMap:
@@ -220,7 +220,7 @@ public sealed partial class MainWindow
                 SearchBox.Focus(FocusState.Keyboard);
                 break;
             case KeyCommand.Rescan:
-                if (_cleaning) return;
+                if (!RescanButton.IsEnabled) return;
                 _ = RunScanAsync();
                 break;
             case KeyCommand.Escape:
@@ -254,11 +254,11 @@ public sealed partial class MainWindow
 
     private void MapToggle_Click(object sender, RoutedEventArgs e) => ToggleMap();
 
-    /// <summary>The whole disk filters the session's rows; a location filters its own files. Both search the disk once typing settles.</summary>
+    /// <summary>The whole disk filters the session's rows and searches the disk once typing settles; a location filters its own files.</summary>
     private void Search_TextChanged(object sender, TextChangedEventArgs e)
     {
-        if (_location is null) Session.Query = SearchBox.Text;
-        else RenderLocationFiles();
+        if (_location is not null) { RenderLocationFiles(); return; }
+        Session.Query = SearchBox.Text;
         RestartDiskSearchTimer();
     }
 }

@@ -133,6 +133,19 @@ public class ScanAndCleanTests
     }
 
     [Fact]
+    public async Task TheRustEngineRefusesACleanAndTheTankKeepsItsRows()
+    {
+        var session = await ScanAsync(EngineClients.Create(LaunchOptions.Parse(["--mock"])));
+        Assert.Equal(ConfirmResult.Accepted, session.TryConfirm("2", dryRun: false, confirmedByUser: true));
+        var report = await EngineClients.Create(LaunchOptions.Parse(["--engine", "rust"])).ApplyAsync(session.LastClean!);
+
+        Assert.True(report.DryRun);
+        Assert.Equal(0, session.ApplyClean(report));
+        Assert.Equal(6, session.All.Count);
+        Assert.Equal(report.Errors.Single(), report.Headline);
+    }
+
+    [Fact]
     public void TheGuardRefusesLiveFlagsAndMismatchedDryRuns()
     {
         Assert.Throws<InvalidOperationException>(() => DryRunGuard.Ensure(["-m", "tidytank", "engine", "--yes"]));
