@@ -163,22 +163,32 @@ public sealed class ProcessEngineTransport : IEngineTransport
         process.StandardInput.Close();
         var stderrTask = process.StandardError.ReadToEndAsync(cancellationToken);
         var emitted = false;
-        while (true)
+        try
         {
-            var line = await process.StandardOutput.ReadLineAsync(cancellationToken).ConfigureAwait(false);
-            if (line is null)
-                break;
-            // Only empty lines are skipped. Whitespace-only lines are still yielded, unlike in
-            // TransactLinesAsync.
-            if (line.Length == 0)
-                continue;
-            emitted = true;
-            // Long lines are cut for the log, so a 1,000-char line logs its first 300 chars plus
-            // "...".
-            DebugLog.Write("engine", "out " + (line.Length > 300 ? line[..300] + "..." : line));
-            yield return line;
+            while (true)
+            {
+                var line = await process.StandardOutput.ReadLineAsync(cancellationToken).ConfigureAwait(false);
+                if (line is null)
+                    break;
+                // Only empty lines are skipped. Whitespace-only lines are still yielded, unlike in
+                // TransactLinesAsync.
+                if (line.Length == 0)
+                    continue;
+                emitted = true;
+                // Long lines are cut for the log, so a 1,000-char line logs its first 300 chars plus
+                // "...".
+                DebugLog.Write("engine", "out " + (line.Length > 300 ? line[..300] + "..." : line));
+                yield return line;
+            }
+            await process.WaitForExitAsync(cancellationToken).ConfigureAwait(false);
         }
-        await process.WaitForExitAsync(cancellationToken).ConfigureAwait(false);
+        finally
+        {
+            // A cancelled read, or a caller that stops enumerating early, kills the engine rather
+            // than leaving it running.
+            if (!process.HasExited)
+                try { process.Kill(entireProcessTree: true); } catch { }
+        }
         var stderr = await stderrTask.ConfigureAwait(false);
         DebugLog.Write("engine", $"exit {process.ExitCode}" + (string.IsNullOrWhiteSpace(stderr) ? "" : " stderr: " + stderr.Trim()));
         // A nonzero exit fails only when no line was yielded. After any output it is only logged.

@@ -71,6 +71,24 @@ public sealed class EngineStandInTests : IDisposable
     }
 
     [Fact]
+    public async Task CancellingARustScanStopsTheEngine()
+    {
+        var engine = At("slow-engine");
+        File.WriteAllText(engine, "#!/bin/sh\necho $$ > \"$4/pid.tmp\" && mv \"$4/pid.tmp\" \"$4/engine.pid\"\nexec sleep 60\n");
+        File.SetUnixFileMode(engine, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var client = EngineClients.Create(LaunchOptions.Parse(["--engine", "rust", "--engine-path", engine, "--root", _home]));
+        using var cancel = new CancellationTokenSource();
+        var scan = Task.Run(async () => { await foreach (var ev in client.ScanAsync(cancel.Token)) { } });
+        while (!File.Exists(At("engine.pid"))) await Task.Delay(20);
+
+        cancel.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => scan);
+        var running = "/proc/" + File.ReadAllText(At("engine.pid")).Trim();
+        for (var wait = 0; wait < 50 && Directory.Exists(running); wait++) await Task.Delay(100);
+        Assert.False(Directory.Exists(running));
+    }
+
+    [Fact]
     public async Task ACleanRunsDryThenForRealAndSkipsWhatIsOutsideTheHome()
     {
         var options = LaunchOptions.Parse(["--root", _home]);
