@@ -103,10 +103,10 @@ public sealed partial class MainWindow : Window
         IReadOnlyList<TankRow> all = Session.All;
         ObservableCollection<TankRow> sessionRows = Session.Rows;
         // Outside a folder the map uses the session's filtered rows, falling back to all rows when
-        // that view is empty; inside a folder it keeps only the session rows under the location.
+        // that view is empty; inside a folder it shows the folder's own map rows, where its files are.
         IReadOnlyList<TankRow> rows = _location == null
             ? ((sessionRows.Count > 0) ? sessionRows.ToList() : all)
-            : sessionRows.Where(r => InLocation(r.Path)).ToList();
+            : _folderMapRows;
         // Found counts every row, not only the filtered ones, each at the larger of its two sizes:
         // Listed 10 MB and Realistic 4 MB count as 10 MB.
         long found = all.Sum(r => Math.Max(r.Listed, r.Realistic));
