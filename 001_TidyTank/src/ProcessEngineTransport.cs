@@ -50,15 +50,20 @@ public sealed class ProcessEngineTransport : IEngineTransport
         // Wrapping the raw stream with this encoding keeps a byte-order mark from arriving ahead
         // of the input.
         var stdin = new StreamWriter(process.StandardInput.BaseStream, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
-        if (!string.IsNullOrEmpty(standardInput))
-            await stdin.WriteAsync(standardInput.AsMemory(), cancellationToken).ConfigureAwait(false);
-        // Closing stdin gives the engine end-of-input, so one that reads to EOF can start working.
-        stdin.Close();
         // Stderr is drained alongside stdout so a full stderr pipe can't stall the engine.
         var stderrTask = process.StandardError.ReadToEndAsync(cancellationToken);
         var stdout = new StringBuilder();
         try
         {
+            // The input is written while stdout is read below, so an engine that answers before it
+            // has read all of it can't stall on a full pipe.
+            var writing = Task.Run(async () =>
+            {
+                if (!string.IsNullOrEmpty(standardInput))
+                    await stdin.WriteAsync(standardInput.AsMemory(), cancellationToken).ConfigureAwait(false);
+                // Closing stdin gives the engine end-of-input, so one that reads to EOF can start working.
+                stdin.Close();
+            });
             string? line;
             while ((line = await process.StandardOutput.ReadLineAsync(cancellationToken).ConfigureAwait(false)) is not null)
             {
@@ -72,6 +77,7 @@ public sealed class ProcessEngineTransport : IEngineTransport
                     try { onLine(line); } catch (Exception ex) { DebugLog.Error("engine", ex); }
                 }
             }
+            await writing.ConfigureAwait(false);
             await process.WaitForExitAsync(cancellationToken).ConfigureAwait(false);
         }
         catch (OperationCanceledException)
@@ -116,16 +122,15 @@ public sealed class ProcessEngineTransport : IEngineTransport
         if (!process.Start())
             throw new InvalidOperationException($"Couldn't start {launch.FileName}.");
 
-        if (!string.IsNullOrEmpty(standardInput))
-            await process.StandardInput.WriteAsync(standardInput.AsMemory(), cancellationToken).ConfigureAwait(false);
-        process.StandardInput.Close();
-
-        // Both reads start before waiting for exit, so neither pipe can fill up and block the
+        // Both reads start before the input is written, so neither pipe can fill up and block the
         // engine.
         var stdoutTask = process.StandardOutput.ReadToEndAsync(cancellationToken);
         var stderrTask = process.StandardError.ReadToEndAsync(cancellationToken);
         try
         {
+            if (!string.IsNullOrEmpty(standardInput))
+                await process.StandardInput.WriteAsync(standardInput.AsMemory(), cancellationToken).ConfigureAwait(false);
+            process.StandardInput.Close();
             await process.WaitForExitAsync(cancellationToken).ConfigureAwait(false);
         }
         catch (OperationCanceledException)

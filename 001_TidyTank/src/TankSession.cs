@@ -657,6 +657,8 @@ public sealed class TankSession : INotifyPropertyChanged
         // Clear then re-add raises a reset and one add per row on the collection.
         Rows.Clear();
         foreach (var row in rows) Rows.Add(row);
+        // A selection whose row left the tank moves to the row that took its Id, or clears.
+        if (Selected is not null && !_all.Contains(Selected)) Select(Selected.Id);
         Recalc();
     }
 
@@ -682,6 +684,7 @@ public sealed class TankSession : INotifyPropertyChanged
         Changed(nameof(FreshWaterText));
         Changed(nameof(Tide));
         // ConfirmToken is raised here because ticks change the count it shows.
+        Changed(nameof(ConfirmCount));
         Changed(nameof(ConfirmToken));
         Changed(nameof(FreshNowText));
         Changed(nameof(AfterText));
