@@ -79,7 +79,7 @@ public sealed class EngineStandInTests : IDisposable
         var client = EngineClients.Create(LaunchOptions.Parse(["--engine", "rust", "--engine-path", engine, "--root", _home]));
         using var cancel = new CancellationTokenSource();
         var scan = Task.Run(async () => { await foreach (var ev in client.ScanAsync(cancel.Token)) { } });
-        while (!File.Exists(At("engine.pid"))) await Task.Delay(20);
+        while (!File.Exists(At("engine.pid")) && !scan.IsCompleted) await Task.Delay(20);
 
         cancel.Cancel();
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => scan);
