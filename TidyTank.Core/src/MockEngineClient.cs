@@ -28,7 +28,7 @@ public sealed class MockEngineClient : IEngineClient
             foreach (var candidate in new[]
             {
                 Path.Combine(folder.FullName, "Fixtures", FixtureName),
-                Path.Combine(folder.FullName, "001_TidyTank", "Fixtures", FixtureName),
+                Path.Combine(folder.FullName, "TidyTank.Core", "Fixtures", FixtureName),
             })
             {
                 if (File.Exists(candidate)) return candidate;
