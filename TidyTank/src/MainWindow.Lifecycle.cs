@@ -139,7 +139,7 @@ public sealed partial class MainWindow : Window
     {
         DebugLog.Write("scan", "autoscan off: ready to scan");
         if (_options.Help)
-            Session.SetStatus("Tidy Tank\r\n  TidyTank.exe                 scan, then clean after you type the count\r\n  TidyTank.exe --dry-run       scan and confirm, but delete nothing\r\n  TidyTank.exe --mock          sample data, no backend\r\n  --root PATH                  home or folder to scan\r\n  --engine-path PATH           python or tidytank-engine binary\r\n  --snapshot DIR               only with --mock and TIDYTANK_CAPTURE=1\r\n  --autoscan                   scan as soon as the window opens (or TIDYTANK_AUTOSCAN=1)\r\n  --no-autoscan                always wait for Start scan (the default)\r\n\r\n--yes and --live are ignored. A clean still needs the typed count.\r\nReport-only and Blocked rows are never sent.");
+            Session.SetStatus(LaunchOptions.HelpText);
         // Cleaning stays disabled until a scan has ended or been cancelled.
         CleanButton.IsEnabled = false;
         Paint(PaintParts.Totals | PaintParts.List | PaintParts.Map | PaintParts.Scan);
@@ -293,7 +293,7 @@ public sealed partial class MainWindow : Window
         _rowId = null;
         _watchdog.Phase = "scan";
         if (_options.RejectedLiveFlag) Session.SetStatus("Deletes are disabled in this build. --yes was ignored.");
-        else if (_options.Help) Session.SetStatus("Tidy Tank\r\n  TidyTank.exe                 scan, then clean after you type the count\r\n  TidyTank.exe --dry-run       scan and confirm, but delete nothing\r\n  TidyTank.exe --mock          sample data, no backend\r\n  --root PATH                  home or folder to scan\r\n  --engine-path PATH           python or tidytank-engine binary\r\n  --snapshot DIR               only with --mock and TIDYTANK_CAPTURE=1\r\n  --autoscan                   scan as soon as the window opens (or TIDYTANK_AUTOSCAN=1)\r\n  --no-autoscan                always wait for Start scan (the default)\r\n\r\n--yes and --live are ignored. A clean still needs the typed count.\r\nReport-only and Blocked rows are never sent.");
+        else if (_options.Help) Session.SetStatus(LaunchOptions.HelpText);
         else Session.SetStatus("Tidy is looking… the first scan can take a few minutes");
         CleanButton.IsEnabled = false;
         Paint();

@@ -412,18 +412,7 @@ public sealed partial class MainWindow : Window
             Foreground = new SolidColorBrush(TidePalette.Ink2(dark)), HorizontalAlignment = HorizontalAlignment.Center });
         // Help text wins over the rejected-flag note; with neither, no note is added.
         var note = _options.Help
-            ? "Tidy Tank\r\n" +
-              "  TidyTank.exe                 scan, then clean after you type the count\r\n" +
-              "  TidyTank.exe --dry-run       scan and confirm, but delete nothing\r\n" +
-              "  TidyTank.exe --mock          sample data, no backend\r\n" +
-              "  --root PATH                  home or folder to scan\r\n" +
-              "  --engine-path PATH           python or tidytank-engine binary\r\n" +
-              "  --snapshot DIR               only with --mock and TIDYTANK_CAPTURE=1\r\n" +
-              "  --autoscan                   scan as soon as the window opens (or TIDYTANK_AUTOSCAN=1)\r\n" +
-              "  --no-autoscan                always wait for Start scan (the default)\r\n" +
-              "\r\n" +
-              "--yes and --live are ignored. A clean still needs the typed count.\r\n" +
-              "Report-only and Blocked rows are never sent."
+            ? LaunchOptions.HelpText
             : _options.RejectedLiveFlag ? "Deletes are disabled in this build. --yes was ignored."
             : null;
         if (note is not null)
