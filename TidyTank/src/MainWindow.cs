@@ -85,8 +85,7 @@ public sealed partial class MainWindow : Window
         ToolTipService.SetToolTip(LocationButton, path == null ? "Browse drives and folders" : "Change location · " + path);
         ClearLocationButton.Visibility = path == null ? Visibility.Collapsed : Visibility.Visible;
         _rowId = null;
-        // The cast picks the string overload of Select for the null argument.
-        Session.Select((string)null);
+        Session.Select(null);
         _disk.Clear();
         _disk.Invalidate();
         Paint(PaintParts.All, false);
@@ -128,17 +127,17 @@ public sealed partial class MainWindow : Window
     /// </summary>
     IEnumerable<TankRow> BuildFolderRows() =>
         _buildFolders
-            .Where(p => p.Value.Item1 > 0)
+            .Where(p => p.Value.Bytes > 0)
             .Select(p => new TankRow
             {
                 Id = p.Key,
                 Path = p.Key,
                 Label = p.Key,
-                Listed = p.Value.Item1,
-                Realistic = p.Value.Item1,
-                Files = p.Value.Item2,
+                Listed = p.Value.Bytes,
+                Realistic = p.Value.Bytes,
+                Files = p.Value.Files,
                 FilesCounted = true,
-                IdleDays = p.Value.Item3,
+                IdleDays = p.Value.Age,
                 Kind = "devbuild",
                 GroupId = "Build folders",
                 Tier = SafetyTier.Report,
@@ -163,9 +162,9 @@ public sealed partial class MainWindow : Window
         // Build and older-build rows are already sorted largest first, so the first 32 are taken.
         // With no search the precomputed leaders are used, and with a search the 32 largest
         // matches are used.
-        _folderMapRows = older || builds ? rows.Take(32).ToList()
+        _folderMapRows = older || builds ? rows.Take(Leaders).ToList()
             : string.IsNullOrWhiteSpace(SearchBox.Text) ? _leaders
-            : rows.OrderByDescending(r => r.Listed).Take(32).ToList();
+            : rows.OrderByDescending(r => r.Listed).Take(Leaders).ToList();
         // BuildFolderRows creates new rows on every call, so the selection is matched again by Id.
         // If that folder is gone, it becomes null and the first map row is chosen instead.
         if (builds && _folderSelected != null)

@@ -66,10 +66,10 @@ public sealed partial class MainWindow : Window
         CleanButton.Opacity = (Session.ConfirmCount == 0) ? 0.45 : 1.0;
         TickedTotal.Text = Session.TickedCount.ToString("N0", CultureInfo.InvariantCulture) + " ticked";
         // "trash" matches in any case; the "files" group id matches only exactly.
-        int safed = rows.Count(r => r.Ticked && (string.Equals(r.Action, "trash", StringComparison.OrdinalIgnoreCase) || r.GroupId == "files"));
-        InTankTitle.Text = safed <= 0
+        int toBin = rows.Count(r => r.Ticked && (string.Equals(r.Action, "trash", StringComparison.OrdinalIgnoreCase) || r.GroupId == "files"));
+        InTankTitle.Text = toBin <= 0
             ? "· In tank " + FinderSize.Format(rows.Sum(r => Math.Max(r.Listed, r.Realistic)))
-            : $"· {safed} to Recycle Bin · In tank {FinderSize.Format(rows.Sum(r => Math.Max(r.Listed, r.Realistic)))}";
+            : $"· {toBin} to Recycle Bin · In tank {FinderSize.Format(rows.Sum(r => Math.Max(r.Listed, r.Realistic)))}";
         BuildScopePills(dark);
     }
 
@@ -144,9 +144,9 @@ public sealed partial class MainWindow : Window
         {
             // In a folder the row must come from the folder's map or page rows; an unknown id
             // changes nothing, not even _rowId.
-            TankRow? rel = _folderMapRows.Concat(_folderPageRows).FirstOrDefault(r => r.Id == id);
-            if (rel == null) { return; }
-            _folderSelected = rel;
+            TankRow? folderRow = _folderMapRows.Concat(_folderPageRows).FirstOrDefault(r => r.Id == id);
+            if (folderRow == null) { return; }
+            _folderSelected = folderRow;
             _rowId = id;
             _tank.SetSelected(id);
             ApplyListSelection();
@@ -172,8 +172,8 @@ public sealed partial class MainWindow : Window
         ApplyListSelection();
         if (reveal)
         {
-            ListEntry? re = FindRowEntry(id);
-            if (re is not null) { ListRows.ScrollIntoView(re); }
+            ListEntry? entry = FindRowEntry(id);
+            if (entry is not null) { ListRows.ScrollIntoView(entry); }
         }
         // The inspector repaints only when the selected id or the open groups changed.
         if (ownChanged || openChanged) { Paint(PaintParts.Inspector, false); }
@@ -268,10 +268,10 @@ public sealed partial class MainWindow : Window
         var lastInGroup = new HashSet<string>(StringComparer.Ordinal);
         for (int i = 0; i < entries.Count; i++)
         {
-            if (entries[i].IsHeader || entries[i].Row is not TankRow r0) { continue; }
+            if (entries[i].IsHeader || entries[i].Row is not TankRow row) { continue; }
             // A row closes its group when the next entry is a header or there is none. Example:
             // [header a, r1, r2, header b, r3] closes r2 and r3.
-            if (i + 1 == entries.Count || entries[i + 1].IsHeader) { lastInGroup.Add(r0.Id); }
+            if (i + 1 == entries.Count || entries[i + 1].IsHeader) { lastInGroup.Add(row.Id); }
         }
         // Stored before the containers are refilled, because FillContainer and LookOf read it.
         _lastInGroup = lastInGroup;
@@ -379,8 +379,8 @@ public sealed partial class MainWindow : Window
         {
             // A header whose group has no passing rows reads 0 of 0 ticked.
             List<TankRow> g = _groupRows.TryGetValue(entry.GroupId, out List<TankRow>? v) ? v : new List<TankRow>();
-            int total = g.Count(r => r.CanToggle), sel = g.Count(r => r.CanToggle && r.Ticked);
-            return $"h|{entry.GroupId}|{entry.Bytes}|{entry.Count}|{entry.IsOpen}|{total}|{sel}|{dark}";
+            int total = g.Count(r => r.CanToggle), ticked = g.Count(r => r.CanToggle && r.Ticked);
+            return $"h|{entry.GroupId}|{entry.Bytes}|{entry.Count}|{entry.IsOpen}|{total}|{ticked}|{dark}";
         }
         TankRow? row = entry.Row;
         if (row is null) { return "empty"; }
