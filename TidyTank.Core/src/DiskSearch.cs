@@ -7,7 +7,7 @@ using System.Text.Json;
 namespace TidyTank;
 
 /// <summary>
-/// "Search your whole disk" (task 16): filter the mounted disk's completed metadata index by name.
+/// "Search your whole disk": filter the mounted disk's completed metadata index by name.
 /// Read-only end to end: the sidecar only ever reads the Master File Table through rustscan's own
 /// reader (NTFS) or walks directories (other filesystems). It never writes, deletes, re-indexes, or
 /// touches what it found, and matches that are cloud-only or inside Tidy Tank's own files are
@@ -144,7 +144,7 @@ public static class DiskSearch
     }
 
     /// <summary>
-    /// The Windows shell argument that selects one file in Explorer (task 17): select only,
+    /// The Windows shell argument that selects one file in Explorer: select only,
     /// nothing opened, moved, or hydrated. Null when the path is too unsafe to hand to explorer.exe
     /// as that single argument (quotes or line breaks in a file name would add shell syntax).
     /// </summary>
@@ -232,7 +232,7 @@ public sealed class DiskSearchState
         return LatestId;
     }
 
-    /// <summary>Refresh (task 17): the next request carries fresh=true, so the server rebuilds the
+    /// <summary>Refresh: the next request carries fresh=true, so the server rebuilds the
     /// index and drops its cached matchers before filtering. The index Ready state is stale too.</summary>
     public void Invalidate()
     {
@@ -359,7 +359,7 @@ public sealed class DiskSearchState
 
 /// <summary>One long-lived disk-search session plus latest-id-wins bookkeeping: Begin makes a new
 /// id current, and only replies carrying the current id reach the UI. Testability seam: tests pass
-/// fake sessions to the startFactory; production wraps ProcessEngineSession like PreviewClient.</summary>
+/// fake sessions to start; the app starts a ProcessEngineSession.</summary>
 public sealed class DiskSearchClient : IDisposable
 {
     /// <summary>

@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace TidyTank;
 
 /// <summary>
-/// Per-scan performance facts (schema 2, plan 08 request 1). Beta builds, 1.0.5
+/// Per-scan performance facts. Beta builds, 1.0.5
 /// through 1.0.8, write one JSON file per phase into local diagnostics, and into
 /// the user-chosen sync folder when one is chosen so a beta tester sees the
 /// numbers without finding a hidden profile folder on a fresh Windows ARM
@@ -16,7 +16,7 @@ internal static class ScanDiagnostics
         object? performance = null)
     {
         var v = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString(3);
-        // Explicit gate, no version compare: 1.9.x outranks 1.0.x numerically (plan 08 request 3).
+        // Explicit gate, no version compare: 1.9.x outranks 1.0.x numerically.
         if (v is not ("1.0.5" or "1.0.6" or "1.0.7" or "1.0.8")) return;
         var at = System.DateTimeOffset.UtcNow;
         // Serialised on the caller's thread, so the background write holds the values as they were
@@ -25,7 +25,7 @@ internal static class ScanDiagnostics
             new { app = v, platform = "windows", scan, phase, files, skipped, elapsedMs, at, performance });
 
         // Off the walk thread: a slow or read-only disk must never postpone the
-        // next phase, and a failed write is swallowed here, never stored (08a rule 9).
+        // next phase, and a failed write is swallowed here, never stored.
         System.Threading.Tasks.Task.Run(() =>
         {
             try
