@@ -140,35 +140,35 @@ public static class ListDiff
     /// </summary>
     private static bool[] InOrder(List<int> order, int size)
     {
-        // greatest[k] is the position in order of the smallest tail of any increasing run of
+        // tails[k] is the position in order of the smallest tail of any increasing run of
         // length k+1. before links each element to the one ahead of it in its run.
-        var greatest = new int[order.Count];
+        var tails = new int[order.Count];
         var before = new int[order.Count];
         var length = 0;
-        for (var start = 0; start < order.Count; start++)
+        for (var i = 0; i < order.Count; i++)
         {
-            int finish = 0, end = length;
-            while (finish < end)
+            int low = 0, high = length;
+            while (low < high)
             {
-                var mid = (finish + end) / 2;
+                var mid = (low + high) / 2;
                 // Strict less-than keeps the run strictly increasing. This is sound because the
                 // survivor positions are distinct.
-                if (order[greatest[mid]] < order[start]) finish = mid + 1;
-                else end = mid;
+                if (order[tails[mid]] < order[i]) low = mid + 1;
+                else high = mid;
             }
-            before[start] = finish > 0 ? greatest[finish - 1] : -1;
-            greatest[finish] = start;
-            if (finish == length) length++;
+            before[i] = low > 0 ? tails[low - 1] : -1;
+            tails[low] = i;
+            if (low == length) length++;
         }
 
         // Indexed by position in next. New items stay false, and Apply skips them.
         var inPlace = new bool[size];
-        var after = length > 0 ? greatest[length - 1] : -1;
+        var member = length > 0 ? tails[length - 1] : -1;
         // Walks back from the tail of the longest run, marking each of its members.
-        while (after >= 0)
+        while (member >= 0)
         {
-            inPlace[order[after]] = true;
-            after = before[after];
+            inPlace[order[member]] = true;
+            member = before[member];
         }
         return inPlace;
     }
