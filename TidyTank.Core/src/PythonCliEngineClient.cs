@@ -76,7 +76,7 @@ public sealed class PythonCliEngineClient : IEngineClient
         var clock = Stopwatch.StartNew();
         // Only a hello event sets this. Below, it decides whether a failed or empty stream ends
         // with an error event or falls back to the one-shot report.
-        var notedNote = false;
+        var saidHello = false;
         DebugLog.Write("engine", launch.EngineNote.Length == 0
             ? $"scan with the Rust scanner: {launch.Environment["TIDYTANK_ENGINE_BIN"]}"
             : launch.EngineNote);
@@ -120,7 +120,7 @@ public sealed class PythonCliEngineClient : IEngineClient
                 var parsed = EngineEventParser.Parse(translated);
                 if (parsed.Type == "hello")
                 {
-                    notedNote = true;
+                    saidHello = true;
                 }
                 // Timings only advance while logging is on, because Line flips its first-progress
                 // and first-rows flags as it is called.
@@ -128,10 +128,10 @@ public sealed class PythonCliEngineClient : IEngineClient
                 {
                     // The raw engine line is passed rather than the translated one, because the
                     // hello note reads scan_engine and lister from it.
-                    var line2 = timings.Line(line, parsed.Type, clock.ElapsedMilliseconds);
-                    if (line2 is not null)
+                    var timing = timings.Line(line, parsed.Type, clock.ElapsedMilliseconds);
+                    if (timing is not null)
                     {
-                        DebugLog.Write("engine", line2);
+                        DebugLog.Write("engine", timing);
                     }
                 }
                 if (parsed.Type == "done")
@@ -149,7 +149,7 @@ public sealed class PythonCliEngineClient : IEngineClient
 
         // Once the engine has said hello, a failure is reported as it is. An engine
         // that never said hello gets the old one-shot report instead.
-        if (notedNote)
+        if (saidHello)
         {
             if (streamError is not null)
             {

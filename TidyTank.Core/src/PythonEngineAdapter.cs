@@ -137,7 +137,7 @@ public static class PythonEngineAdapter
         var tier = Safety.Classify(null, risk: JsonRead.String(item, "safety"), action: action, blocked: blocked);
         var listed = JsonRead.Int64(item, "size", 0);
         // Without realistic_size, the reclaim falls back to the listed size.
-        var reclaim = JsonRead.TryInt64(item, "realistic_size", out var recognized) ? recognized : listed;
+        var reclaim = JsonRead.TryInt64(item, "realistic_size", out var realistic) ? realistic : listed;
         // A row starts ticked only when its tier allows it, the engine ticked it and it would
         // reclaim more than zero bytes.
         var ticked = Safety.MayStartTicked(tier, JsonRead.Bool(item, "ticked", false)) && reclaim > 0;

@@ -68,7 +68,7 @@ public static class PythonReportAdapter
 	public static IReadOnlyList<EngineEvent> ToEvents(string reportJson) =>
 		ToLines(reportJson).Select(EngineEventParser.Parse).ToList();
 
-	private static string ItemLine(System.Text.Json.JsonElement row)
+	private static string ItemLine(JsonElement row)
 	{
 		var category = JsonRead.String(row, "category") ?? "";
 		var blocked = JsonRead.String(row, "blocked") ?? "";
@@ -77,8 +77,8 @@ public static class PythonReportAdapter
 		long reclaim;
 		// An explicit reclaim wins; shared blocks with no reclaim count as 0 so shared storage is
 		// not promised back; otherwise allocated is used.
-		if (JsonRead.TryInt64(row, "reclaim", out var rb))
-			reclaim = rb;
+		if (JsonRead.TryInt64(row, "reclaim", out var explicitReclaim))
+			reclaim = explicitReclaim;
 		else if (JsonRead.Bool(row, "shared_blocks", false))
 			reclaim = 0;
 		else
@@ -117,7 +117,7 @@ public static class PythonReportAdapter
 
 		// Member name falls back to label, then ""; allocated falls back to size, then 0.
 		var members = JsonRead.Array(row, "members")
-			.Select(m => (object?)new Dictionary<string, object?>
+			.Select(m => new Dictionary<string, object?>
 			{
 				["name"] = JsonRead.String(m, "name") ?? JsonRead.String(m, "label") ?? "",
 				["path"] = JsonRead.String(m, "path"),

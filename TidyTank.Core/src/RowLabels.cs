@@ -14,14 +14,14 @@ public static class RowLabels
         foreach (var row in rows)
             row.SetDisplayLabel(row.Label);
         // Labels group case-insensitively, so "Target" and "target" are disambiguated together.
-        foreach (var pair in rows.GroupBy(row => row.Label, StringComparer.OrdinalIgnoreCase))
+        foreach (var group in rows.GroupBy(row => row.Label, StringComparer.OrdinalIgnoreCase))
         {
-            if (pair.Count() < 2)
+            if (group.Count() < 2)
                 continue;
-            var pairs = pair.ToList();
-            foreach (var row in pairs)
+            var sameLabel = group.ToList();
+            foreach (var row in sameLabel)
             {
-                var suffix = UniqueSuffix(row.Path, pairs);
+                var suffix = UniqueSuffix(row.Path, sameLabel);
                 // A row with no path keeps its plain label.
                 if (suffix.Length <= 0)
                     continue;

@@ -383,10 +383,10 @@ public sealed class TankSession : INotifyPropertyChanged
                 // The first real item drops every placeholder. An item whose Id is already present
                 // replaces that row in place, so a repeated Id never adds a second row.
                 _all.RemoveAll(row => row.Provisional);
-                var provisional = TankRow.FromItem(ev);
-                var existing = _all.FindIndex(row => row.Id == provisional.Id);
-                if (existing >= 0) _all[existing] = provisional;
-                else _all.Add(provisional);
+                var item = TankRow.FromItem(ev);
+                var existing = _all.FindIndex(row => row.Id == item.Id);
+                if (existing >= 0) _all[existing] = item;
+                else _all.Add(item);
                 Rebuild();
                 break;
             case "ready":
