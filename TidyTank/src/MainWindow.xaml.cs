@@ -65,8 +65,7 @@ public sealed partial class MainWindow : Window
         // Only the look changes: the button stays clickable with nothing to confirm.
         CleanButton.Opacity = (Session.ConfirmCount == 0) ? 0.45 : 1.0;
         TickedTotal.Text = Session.TickedCount.ToString("N0", CultureInfo.InvariantCulture) + " ticked";
-        // "trash" matches in any case; the "files" group id matches only exactly.
-        int toBin = rows.Count(r => r.Ticked && (string.Equals(r.Action, "trash", StringComparison.OrdinalIgnoreCase) || r.GroupId == "files"));
+        int toBin = rows.Count(r => r.Ticked && CleanConfirmation.GoesToBin(r));
         InTankTitle.Text = toBin <= 0
             ? "· In tank " + FinderSize.Format(rows.Sum(r => Math.Max(r.Listed, r.Realistic)))
             : $"· {toBin} to Recycle Bin · In tank {FinderSize.Format(rows.Sum(r => Math.Max(r.Listed, r.Realistic)))}";
